@@ -10,7 +10,7 @@ namespace AssessmentEngine
     {
         public string getsqlConnectionString()
         {
-            return "server=dbserver.example; database=aaods;user id=<db-user>;password=<db-password>";
+            return Environment.GetEnvironmentVariable("AAODS_CONNECTION") ?? "server=dbserver.example; database=aaods;user id=<db-user>;password=<db-password>";
         }
 
         public bool validateStudentuser(string loginid, string pwd)
