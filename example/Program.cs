@@ -47,8 +47,11 @@ namespace AssessmentEngine
                 Console.WriteLine("updateexamengine_master(" + row["qid"] + ", " + answer + "): " + db.updateexamengine_master(new ArrayList { row["qid"], answer }));
             }
             Console.WriteLine("updateexam_Schedule: " + db.updateexam_Schedule());
-            show("getExamResult", db.getExamResult().Tables[0]);
+            DataTable result = db.getExamResult().Tables[0];
+            show("getExamResult", result);
             show("getModuleExamResult", db.getModuleExamResult().Tables[0]);
+            string body = "<p>" + SessionCls.user_name + ", your score: " + result.Rows[0]["Score"] + " of " + result.Rows[0]["Total_Marks"] + "</p>";
+            Console.WriteLine("emailMessage(" + SessionCls.email_id + "): " + db.emailMessage(SessionCls.email_id, "Exam result", body));
         }
 
         static void show(string call, DataTable table)

@@ -310,7 +310,7 @@ namespace AssessmentEngine
             string msg = "";
             try
             {
-                SmtpClient client = new SmtpClient("smtp.gmail.com", 587);
+                SmtpClient client = new SmtpClient(Environment.GetEnvironmentVariable("SMTP_HOST") ?? "smtp.gmail.com", Convert.ToInt32(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "587"));
                 client.DeliveryMethod = SmtpDeliveryMethod.Network;
                 client.UseDefaultCredentials = false;
                 client.EnableSsl = true;

@@ -159,5 +159,25 @@ namespace AssessmentEngine
             Assert.Throws<ArgumentOutOfRangeException>(() => db.updateexamengine_master(new ArrayList()));
             Assert.Equal(new[] { "updateexamengine_master : 1" }, query("select Note from error_log"));
         }
+
+        // Runs under stubs/mailserver, which sets SMTP_HOST, SMTP_PORT and MAIL_DIR.
+        [Fact]
+        public void ResultIsMailed()
+        {
+            fresh("");
+            string subject = "Exam result " + Guid.NewGuid();
+            Assert.Equal("Email Sent!", db.emailMessage("asha@student.example", subject, "<p>Score 3 of 4</p>"));
+            string mail = Directory.GetFiles(Path.Combine(Environment.GetEnvironmentVariable("MAIL_DIR"), "new")).Select(File.ReadAllText).Single(m => m.Contains(subject));
+            Assert.Contains("To: asha@student.example", mail);
+            Assert.Contains("<p>Score 3 of 4</p>", mail);
+        }
+
+        [Fact]
+        public void FailedMailIsLoggedAndReturnsEmpty()
+        {
+            fresh("");
+            Assert.Equal("", db.emailMessage("", "Exam result", "<p>Score</p>"));
+            Assert.Equal(new[] { "emailMessage" }, query("select Note from error_log"));
+        }
     }
 }
