@@ -14,7 +14,8 @@ namespace AssessmentEngine
             string file = Path.Combine(Path.GetTempPath(), "aaods-example.db");
             File.Delete(file);
             Environment.SetEnvironmentVariable("AAODS_CONNECTION", "Data Source=" + file);
-            SqlConnection con = new SqlConnection("Data Source=" + file);
+            DBClass db = new DBClass();
+            SqlConnection con = new SqlConnection(db.getsqlConnectionString());
             con.Open();
             new SqlCommand(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "aaods.sql")) + @"
                 insert into aexam_master values (1, 'Aptitude');
@@ -26,7 +27,6 @@ namespace AssessmentEngine
                 insert into clappversion values ('1.0.0');", con).ExecuteNonQuery();
             con.Close();
 
-            DBClass db = new DBClass();
             show("getappversion(1.0.0)", db.getappversion("1.0.0"));
             bool login = db.validateStudentuser("asha", "secret");
             db.loginHistory(login ? "Success" : "Failed", "asha");
