@@ -10,7 +10,7 @@ namespace AssessmentEngine
     {
         public string getsqlConnectionString()
         {
-            return Environment.GetEnvironmentVariable("AAODS_CONNECTION") ?? "server=dbserver.example; database=aaods;user id=<db-user>;password=<db-password>";
+            return Environment.GetEnvironmentVariable("AAODS_CONNECTION") ?? "server=dbserver.example; database=aaods;user id=" + Environment.GetEnvironmentVariable("AAODS_USER") + ";password=" + Environment.GetEnvironmentVariable("AAODS_PASSWORD");
         }
 
         public bool validateStudentuser(string loginid, string pwd)
@@ -137,7 +137,7 @@ namespace AssessmentEngine
 
                 for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                 {
-                    SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
+                    using SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
                     String strsql = "insert into auser_exam_question (um_id, es_id, session_id, qid, q_answer) select top (@no_question) @um_id, @es_id, @session_id, qid,q_answer from aquestion_master where mid=@mid and q_Status=1 order by  newid() desc";
                     SqlCommand adocmd = new SqlCommand(strsql, adoCon);
                     adocmd.Parameters.AddWithValue("@no_question", Convert.ToInt32(ds.Tables[0].Rows[i]["no_question"]));
@@ -189,7 +189,7 @@ namespace AssessmentEngine
             bool retVal = false;
             try
             {
-                SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
+                using SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
                 string strsql = "update aexam_schedule set es_status=0 where es_id=@es_id";
                 SqlCommand adoCmd = new SqlCommand(strsql, adoCon);
                 adoCmd.Parameters.AddWithValue("@es_id", SessionCls.es_id);
@@ -213,7 +213,7 @@ namespace AssessmentEngine
             bool retVal = false;
             try
             {
-                SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
+                using SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
                 string strsql = "update auser_exam_question set u_answer=@user_answer, ip_address=@ip_address where qid=@qid and es_id=@es_id and um_id=@um_id and Session_id=@session_id";
                 SqlCommand adoCmd = new SqlCommand(strsql, adoCon);
                 adoCmd.Parameters.AddWithValue("@qid", arr[0]);
@@ -286,7 +286,7 @@ namespace AssessmentEngine
             bool retVal = false;
             try
             {
-                SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
+                using SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
                 string strsql = "update aexam_Schedule set es_Status=0 where um_id=@um_id and es_id=@es_id";
                 SqlCommand adoCmd = new SqlCommand(strsql, adoCon);
                 adoCmd.Parameters.AddWithValue("@um_id", arr[0]);
@@ -314,7 +314,7 @@ namespace AssessmentEngine
                 client.DeliveryMethod = SmtpDeliveryMethod.Network;
                 client.UseDefaultCredentials = false;
                 client.EnableSsl = true;
-                client.Credentials = new System.Net.NetworkCredential("<smtp-user>", "<smtp-password>");
+                client.Credentials = new System.Net.NetworkCredential(Environment.GetEnvironmentVariable("SMTP_USER"), Environment.GetEnvironmentVariable("SMTP_PASSWORD"));
                
                 MailMessage mailMessage = new MailMessage("support@exams.example", To, subject, Body);
                 mailMessage.IsBodyHtml = true;
@@ -333,7 +333,7 @@ namespace AssessmentEngine
             DataSet ds = new DataSet();
             try
             {
-                SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
+                using SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
                 String strsql = "insert into login_history (login_id, login_status, login_attempted) values(@login_id, @login_status, getdate())";
                 SqlCommand adoCmd = new SqlCommand(strsql, adoCon);
                 adoCmd.Parameters.AddWithValue("@login_id", loginid);
@@ -355,7 +355,7 @@ namespace AssessmentEngine
             DataSet ds = new DataSet();
             try
             {
-                SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
+                using SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
                 String strsql = "insert into aprocess_log (login_id, log_text) values(@login_id, @log_text)";
                 SqlCommand adoCmd = new SqlCommand(strsql, adoCon);
                 adoCmd.Parameters.AddWithValue("@login_id", loginid);
@@ -397,7 +397,7 @@ namespace AssessmentEngine
         {
             try
             {
-                SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
+                using SqlConnection adoCon = new SqlConnection(getsqlConnectionString());
                 string strsql = "insert into error_log (Error_message,Error_Source,Note) values(@error_msg, @error_source, @note)";
                 SqlCommand adoCmd = new SqlCommand(strsql, adoCon);
                 adoCmd.Parameters.AddWithValue("@error_msg", err_msg);

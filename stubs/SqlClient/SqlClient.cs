@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 
 namespace System.Data.SqlClient
 {
-    public class SqlConnection
+    public class SqlConnection : IDisposable
     {
         internal SqliteConnection con;
 
@@ -23,6 +23,11 @@ namespace System.Data.SqlClient
         public void Close()
         {
             con.Close();
+        }
+
+        public void Dispose()
+        {
+            con.Dispose();
         }
     }
 

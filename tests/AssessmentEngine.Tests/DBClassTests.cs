@@ -160,7 +160,7 @@ namespace AssessmentEngine
             Assert.Equal(new[] { "updateexamengine_master : 1" }, query("select Note from error_log"));
         }
 
-        // Runs under stubs/mailserver, which sets SMTP_HOST, SMTP_PORT and MAIL_DIR.
+        // Runs under stubs/mailserver, which sets SMTP_HOST, SMTP_PORT, SMTP_USER, SMTP_PASSWORD and MAIL_DIR.
         [Fact]
         public void ResultIsMailed()
         {
