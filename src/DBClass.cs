@@ -350,7 +350,7 @@ namespace AssessmentEngine
             }
             return ds;
         }
-        public DataSet processlogHistory(string porcess, string loginid)
+        public DataSet processlogHistory(string process, string loginid)
         {
             DataSet ds = new DataSet();
             try
@@ -359,7 +359,7 @@ namespace AssessmentEngine
                 String strsql = "insert into aprocess_log (login_id, log_text) values(@login_id, @log_text)";
                 SqlCommand adoCmd = new SqlCommand(strsql, adoCon);
                 adoCmd.Parameters.AddWithValue("@login_id", loginid);
-                adoCmd.Parameters.AddWithValue("@log_text", porcess);
+                adoCmd.Parameters.AddWithValue("@log_text", process);
                 adoCon.Open();
                 adoCmd.ExecuteNonQuery();
                 adoCon.Close();
